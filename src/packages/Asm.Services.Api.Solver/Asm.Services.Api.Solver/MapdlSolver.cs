@@ -25,6 +25,31 @@ namespace Melmedex.Asm.Services.Api.Solver
 		private readonly HashSet<int> ReadOneLastTime = new HashSet<int>();
 
 		/// <summary>
+		/// Raised with each error of the run.
+		/// </summary>
+		public event Action<string> ErrorSent;
+
+		/// <summary>
+		/// Raised with the overall percent done and the stage message.
+		/// </summary>
+		public event Action<double, string> ProgressSent;
+
+		/// <summary>
+		/// Raised with a chart's initial packet once the solver's convergence file appears.
+		/// </summary>
+		public event Action<InitialDataPacket> ChartInitialDataSent;
+
+		/// <summary>
+		/// Raised with each row of chart data.
+		/// </summary>
+		public event Action<DataPacket> ChartDataSent;
+
+		/// <summary>
+		/// Raised with what the solver's output file has grown by.
+		/// </summary>
+		public event Action<string> TranscriptDeltaSent;
+
+		/// <summary>
 		/// Runs solver.
 		/// </summary>
 		/// <param name="executablePath">Path to user's MELMEDEX executable.</param>
@@ -707,27 +732,27 @@ namespace Melmedex.Asm.Services.Api.Solver
 
 		private void SendError(string error)
 		{
-			// no-op
+			ErrorSent?.Invoke(error);
 		}
 
 		private void SendProgress(double percentDone, string message)
 		{
-			// no-op
+			ProgressSent?.Invoke(percentDone, message);
 		}
 
 		private void SendChartInitialData(InitialDataPacket initialDataPacket)
 		{
-			// no-op
+			ChartInitialDataSent?.Invoke(initialDataPacket);
 		}
 
 		private void SendChartData(DataPacket dataPacket)
 		{
-			// no-op
+			ChartDataSent?.Invoke(dataPacket);
 		}
 
 		private void SendTranscriptDelta(string transcriptDelta)
 		{
-			// no-op
+			TranscriptDeltaSent?.Invoke(transcriptDelta);
 		}
 	}
 
