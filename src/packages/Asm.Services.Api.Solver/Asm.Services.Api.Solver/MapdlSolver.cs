@@ -244,18 +244,13 @@ namespace Melmedex.Asm.Services.Api.Solver
 				int lastReadRecords = 0;
 				while (!token.IsCancellationRequested || ShouldReadOneLastTime(initDataPack.PrimaryTrackerId))
 				{
-					if (token.IsCancellationRequested)
-					{
-						token.ThrowIfCancellationRequested();
-					}
-
 					foreach (DataPacket dataPacket in GetDataPacketsWithoutExceptions(gstFilePath, initDataPack, userDefinedInitialPacket.PrimaryTrackerId, columnTagToIndex, ref lastReadRecords))
 					{
 						SendChartData(dataPacket);
 						lastReadRecords++;
 					}
 
-					Task.Delay(250).Wait(token);
+					Task.Delay(250).Wait();
 				}
 			}
 			catch (Exception e)
