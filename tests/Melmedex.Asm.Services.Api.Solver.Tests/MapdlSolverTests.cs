@@ -86,9 +86,18 @@ namespace Melmedex.Asm.Services.Api.Solver.Tests
 		}
 
 		[Fact]
-		public async Task RunWithoutAnExecutableThrowsFileNotFound()
+		public async Task RunWithoutAnExecutableThrowsFileNotFoundAndStopsItsReaders()
 		{
-			await Assert.ThrowsAsync<FileNotFoundException>(() => new MapdlSolver().Run("", "file", 1.0, "solve.out", new List<InitialDataPacket>(), false, WorkingFolder("EXIT 0\n")));
+			var solver = new MapdlSolver();
+			var progress = new List<string>();
+			solver.ProgressSent += (percent, message) => progress.Add(message);
+			string folder = WorkingFolder("EXIT 0\n");
+
+			await Assert.ThrowsAsync<FileNotFoundException>(() => solver.Run("", "file", 1.0, "solve.out", new List<InitialDataPacket>(), false, folder));
+			File.WriteAllText(Path.Combine(folder, "ds_file.stat"), "10 50 0.5\n");
+			await Task.Delay(600);
+
+			Assert.Empty(progress);
 		}
 	}
 }

@@ -96,6 +96,7 @@ namespace Melmedex.Asm.Services.Api.Solver
 			}
 			finally
 			{
+				_cancellationToken.Cancel();
 				_cancellationToken.Dispose();
 			}
 		}
