@@ -1,5 +1,4 @@
 using System.IO;
-using Melmedex.Asm.Services.Api.Solver;
 using Xunit;
 
 // ProgressParserUtilities keeps static state that MapdlSolver.Run also sets.
@@ -7,6 +6,9 @@ using Xunit;
 
 namespace Melmedex.Asm.Services.Api.Solver.Tests
 {
+    /// <summary>
+    /// Reads progress files that each test writes in a temporary folder.
+    /// </summary>
     public class ProgressParserUtilitiesTests
     {
         private static string WriteProgressFile(string line)
