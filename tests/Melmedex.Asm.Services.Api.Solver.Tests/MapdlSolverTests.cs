@@ -21,7 +21,7 @@ namespace Melmedex.Asm.Services.Api.Solver.Tests
 			return folder;
 		}
 
-		private static Task Run(MapdlSolver solver, string deck, params string[] trackers)
+		private static Task Run(MapdlSolver solver, string folder, params string[] trackers)
 		{
 			var packet = new InitialDataPacket
 			{
@@ -29,7 +29,7 @@ namespace Melmedex.Asm.Services.Api.Solver.Tests
 				ChartDataSets = new List<ChartDataSet> { new ChartDataSet { Identifier = "Convergence" } },
 				TrackerInstances = trackers.Select((name, i) => new TrackerInstance { Id = i, Name = name }).ToList()
 			};
-			return solver.Run(Path.Combine(AppContext.BaseDirectory, "mapdl"), "file", 1.0, "solve.out", new List<InitialDataPacket> { packet }, false, WorkingFolder(deck));
+			return solver.Run(Path.Combine(AppContext.BaseDirectory, "mapdl"), "file", 1.0, "solve.out", new List<InitialDataPacket> { packet }, false, folder);
 		}
 
 		[Fact]
@@ -39,7 +39,7 @@ namespace Melmedex.Asm.Services.Api.Solver.Tests
 			var progress = new List<string>();
 			solver.ProgressSent += (percent, message) => progress.Add(percent + message);
 
-			await Run(solver, "STAT 10 50 0.5\nSTAT 10 50 0.5\nSTAT 10 50 0.5\n");
+			await Run(solver, WorkingFolder("STAT 10 50 0.5\nSTAT 10 50 0.5\nSTAT 10 50 0.5\n"));
 
 			Assert.Contains("32\nSolving the mathematical model...50%", progress);
 		}
@@ -52,7 +52,7 @@ namespace Melmedex.Asm.Services.Api.Solver.Tests
 			solver.TranscriptDeltaSent += transcript.Add;
 			string deck = "STAT 10 0 0.0\nSTAT 10 10 0.1\nSTAT 10 20 0.2\n";
 
-			await Run(solver, deck);
+			await Run(solver, WorkingFolder(deck));
 
 			Assert.Equal(deck, string.Concat(transcript));
 		}
@@ -67,10 +67,47 @@ namespace Melmedex.Asm.Services.Api.Solver.Tests
 			solver.ChartDataSent += rows.Add;
 			string[] trackers = { "Solution progression", "Target", "Force convergence", "Force criterion" };
 
-			await Run(solver, "COLUMN Time\nCOLUMN F   CRIT\nCOLUMN F    L2 \nROW 0.5 2 1\nSTAT 10 50 0.5\nSTAT 10 50 0.5\nROW 1.0 4 1", trackers);
+			string folder = WorkingFolder("COLUMN Time\nCOLUMN F   CRIT\nCOLUMN F    L2 \nROW 0.5 2 1\nSTAT 10 50 0.5\nSTAT 10 50 0.5\nROW 1.0 4 1");
+
+			await Run(solver, folder, trackers);
 
 			Assert.Equal(trackers, charts.Single().TrackerInstances.Select(tracker => tracker.Name));
 			Assert.Equal(new[] { new double?[] { 0.5, 1, 0.5, 2 }, new double?[] { 1.0, 1, 0.25, 4 } }, rows.Select(row => row.Data.Single().Select(pair => pair.Value).ToArray()));
+			// No reader still holds the file open.
+			File.Open(Path.Combine(folder, "file.gst"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+		}
+
+		[Fact]
+		public async Task RunWaitsForAPartlyWrittenConvergenceFile()
+		{
+			var solver = new MapdlSolver();
+			var rows = new List<DataPacket>();
+			var errors = new List<string>();
+			solver.ChartDataSent += rows.Add;
+			solver.ErrorSent += errors.Add;
+			string folder = WorkingFolder("COLUMN Time\nROW 0.5\n");
+			File.WriteAllText(Path.Combine(folder, "file.gst"), "<SOLUTION><LOADSTEPDATA>");
+
+			await Run(solver, folder, "Time");
+
+			Assert.Empty(errors);
+			Assert.Equal(0.5, rows.Single().Data.Single().Single().Value);
+		}
+
+		[Fact]
+		public async Task RunReturnsWhenTheSolverFailsWhileWritingTheConvergenceFile()
+		{
+			var solver = new MapdlSolver();
+			var errors = new List<string>();
+			solver.ErrorSent += errors.Add;
+			string folder = WorkingFolder("STAT 10 50 0.5\nSTAT 10 50 0.5\nEXIT 3\n");
+			string gst = Path.Combine(folder, "file.gst");
+			File.WriteAllText(gst, "<SOLUTION><LOADSTEPDATA><HEADER><COLUMN>Time</COLUMN></HEADER></LOADSTEPDATA></SOLUTION>");
+			solver.ChartInitialDataSent += packet => File.WriteAllText(gst, "<SOLUTION><LOADSTEPDATA><COLDATA>");
+
+			await Run(solver, folder, "Time");
+
+			Assert.Equal(new[] { "Mapdl solving has failed." }, errors);
 		}
 
 		[Fact]
@@ -80,7 +117,7 @@ namespace Melmedex.Asm.Services.Api.Solver.Tests
 			var errors = new List<string>();
 			solver.ErrorSent += errors.Add;
 
-			await Run(solver, "EXIT 3\n");
+			await Run(solver, WorkingFolder("EXIT 3\n"));
 
 			Assert.Equal(new[] { "Mapdl solving has failed." }, errors);
 		}

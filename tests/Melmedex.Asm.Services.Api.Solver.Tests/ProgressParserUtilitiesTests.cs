@@ -24,7 +24,9 @@ namespace Melmedex.Asm.Services.Api.Solver.Tests
         [Theory]
         [InlineData("10 50 0.5", true, ApiUtilities.ProgressStage.SolvingMathematicalModel, 50)]
         [InlineData("47  5  0.0", true, ApiUtilities.ProgressStage.ApplicationLinearization, 20)]
+        [InlineData(" 10 50 0.5", true, ApiUtilities.ProgressStage.SolvingMathematicalModel, 50)]
         [InlineData("6 50 0.5", false, null, 0)]
+        [InlineData("10 50", false, null, 0)]
         [InlineData("99 50 0.5", false, null, 0)]
         [InlineData(null, false, null, 0)]
         public void GetMelmedexProgressReadsTheStageAndPercentOfAnAcceptedCode(string line, bool accepted, ApiUtilities.ProgressStage? expectedStage, int expectedPercent)

@@ -56,10 +56,10 @@ namespace Melmedex.Asm.Services.Api.Solver
                 return null;
             }
 
-            strLine = Regex.Replace(strLine, @"\s{2,}", " ");
+            strLine = Regex.Replace(strLine.Trim(), @"\s{2,}", " ");
             string[] parts = strLine.Split(' ');
 
-            return parts;
+            return parts.Length < 3 ? null : parts;
         }
 
         /// <summary>

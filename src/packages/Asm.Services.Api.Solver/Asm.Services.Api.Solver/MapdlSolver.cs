@@ -239,7 +239,20 @@ namespace Melmedex.Asm.Services.Api.Solver
 					return; // no data to send
 				}
 
-				var initDataPack = GetInitialDataPacket(gstFilePath, userDefinedInitialPacket, out var columnTagToIndex);
+				// The file may still be partly written: load it again until it is whole or the solver has exited.
+				InitialDataPacket initDataPack = null;
+				Dictionary<string, int> columnTagToIndex = null;
+				while (initDataPack == null)
+				{
+					try
+					{
+						initDataPack = GetInitialDataPacket(gstFilePath, userDefinedInitialPacket, out columnTagToIndex);
+					}
+					catch (XmlException) when (!token.IsCancellationRequested)
+					{
+						Task.Delay(150).Wait();
+					}
+				}
 				SendChartInitialData(initDataPack);
 
 				int lastReadRecords = 0;
@@ -273,7 +286,7 @@ namespace Melmedex.Asm.Services.Api.Solver
 			{
 				if (xe.Message.Contains("Unexpected end of file"))
 				{
-					return GetDataPacketsWithoutExceptions(fileName, initDataPack, primaryTrackerId, columnNameToIdx, ref previouslyReadLines);
+					return new List<DataPacket>(); // read again at the next poll
 				}
 
 				throw xe;
@@ -325,8 +338,10 @@ namespace Melmedex.Asm.Services.Api.Solver
 			columnTagToIndex = new Dictionary<string, int>();
 			var xmlDoc = new XmlDocument();
 			xmlDoc.XmlResolver = null;
-			var reader = new StreamReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-			xmlDoc.Load(reader);
+			using (var reader = new StreamReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+			{
+				xmlDoc.Load(reader);
+			}
 			if (xmlDoc.DocumentElement != null)
 			{
 				XmlNodeList columnTagsNodes = xmlDoc.DocumentElement.SelectNodes("/SOLUTION/LOADSTEPDATA/HEADER/COLUMN");
@@ -495,8 +510,10 @@ namespace Melmedex.Asm.Services.Api.Solver
 			var dataPackets = new List<DataPacket>();
 			var xmlDoc = new XmlDocument();
 			xmlDoc.XmlResolver = null;
-			var reader = new StreamReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-			xmlDoc.Load(reader);
+			using (var reader = new StreamReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+			{
+				xmlDoc.Load(reader);
+			}
 			if (xmlDoc.DocumentElement != null)
 			{
 				XmlNodeList colDataNodes = xmlDoc.DocumentElement.SelectNodes("/SOLUTION/LOADSTEPDATA/COLDATA");
