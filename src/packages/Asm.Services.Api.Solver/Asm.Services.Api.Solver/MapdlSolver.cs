@@ -18,7 +18,7 @@ namespace Melmedex.Asm.Services.Api.Solver
 	/// </summary>
 	public class MapdlSolver
 	{
-		private static CancellationTokenSource _cancellationToken;
+		private static CancellationTokenSource _cancellationTokenSource;
 
 		private string _remoteFile = "remote.dat";
 
@@ -61,8 +61,8 @@ namespace Melmedex.Asm.Services.Api.Solver
 		/// <param name="solverDirectory">Path to the solver's working directory.</param>
 		public async Task Run(string executablePath, string jobName, double endTime, string outputFile, List<InitialDataPacket> initialPackets, bool hasModal, string solverDirectory)
 		{
-			_cancellationToken = new CancellationTokenSource();
-			CancellationToken abortToken = _cancellationToken.Token;
+			_cancellationTokenSource = new CancellationTokenSource();
+			CancellationToken abortToken = _cancellationTokenSource.Token;
 
 			// Goal: these threads' sole purpose is to parse solver's output and send information to UI, they have nothing to do with the solver application:
 			// - One thread for progress-related information
@@ -96,8 +96,8 @@ namespace Melmedex.Asm.Services.Api.Solver
 			}
 			finally
 			{
-				_cancellationToken.Cancel();
-				_cancellationToken.Dispose();
+				_cancellationTokenSource.Cancel();
+				_cancellationTokenSource.Dispose();
 			}
 		}
 
@@ -151,24 +151,24 @@ namespace Melmedex.Asm.Services.Api.Solver
 				SendError(string.Format("Mapdl solving has failed.", ""));
 			}
 
-			_cancellationToken.Cancel();
+			_cancellationTokenSource.Cancel();
 		}
 
 		private string GetParameters(string remoteFile, string workingDirectory)
 		{
 			StreamReader srReadFile = new StreamReader(new FileStream(Path.Combine(workingDirectory, remoteFile), FileMode.Open, FileAccess.Read, FileShare.Read));
 			_ = srReadFile.ReadLine(); // first line is blank
-			var intputLine = srReadFile.ReadLine();
+			var inputLine = srReadFile.ReadLine();
 			srReadFile.Close();
 
 			string submitCmdOption;
-			if (!intputLine.Contains(@"MELMEDEX PARAMETERS"))
+			if (!inputLine.Contains(@"MELMEDEX PARAMETERS"))
 			{
 				submitCmdOption = " ";
 			}
 			else
 			{
-				submitCmdOption = intputLine.Substring(20);
+				submitCmdOption = inputLine.Substring(20);
 				submitCmdOption = submitCmdOption.Trim();
 			}
 
@@ -182,9 +182,9 @@ namespace Melmedex.Asm.Services.Api.Solver
 				ProgressParserUtilities.Initialize(0.0, endTime, hasModal);
 
 				var percentDone = 50;
-				var step = 159;
-				var currentSubstep = 0;
-				var currentLoadStep = 0;
+				var stage = 159;
+				var currentStage = 0;
+				var currentPercent = 0;
 
 				var melmedexProgressFile = Path.Combine(workingDirectory, "ds_file.stat");
 				while (!token.IsCancellationRequested)
@@ -198,14 +198,14 @@ namespace Melmedex.Asm.Services.Api.Solver
 					// Read MELMEDEX Progress
 					if (File.Exists(melmedexProgressFile))
 					{
-						if (ProgressParserUtilities.GetMelmedexProgress(melmedexProgressFile, ref currentSubstep, ref currentLoadStep))
+						if (ProgressParserUtilities.GetMelmedexProgress(melmedexProgressFile, ref currentStage, ref currentPercent))
 						{
-							percentDone = currentLoadStep;
-							step = currentSubstep;
+							percentDone = currentPercent;
+							stage = currentStage;
 						}
 
 						// SendProgress
-						ProgressParserUtilities.Callback(percentDone, step, out int overallDone, out string message);
+						ProgressParserUtilities.Callback(percentDone, stage, out int overallDone, out string message);
 						SendProgress(overallDone, message);
 					}
 
@@ -317,15 +317,15 @@ namespace Melmedex.Asm.Services.Api.Solver
 			};
 
 			List<DataSet> dataSets = new List<DataSet>();
-			foreach (var trackerKeyValue in userDefinedInitialPacket.TrackerInstances)
+			foreach (var trackerInstance in userDefinedInitialPacket.TrackerInstances)
 			{
-				trackerInstances.Add(trackerKeyValue);
+				trackerInstances.Add(trackerInstance);
 				// Don't need a Data Set containing Cumulative Iteration
-				if (trackerKeyValue.Name != Constants.CumIter)
+				if (trackerInstance.Name != Constants.CumIter)
 				{
 					dataSets.Add(new DataSet()
 					{
-						Id = trackerKeyValue.Id
+						Id = trackerInstance.Id
 					});
 				}
 			}
@@ -531,7 +531,7 @@ namespace Melmedex.Asm.Services.Api.Solver
 
 						var setOfData = new List<DataPacketPair>();
 
-						// get data entires
+						// get data entries
 						var entries = Regex.Replace(line, @"\s+", " ").Split(' ');
 
 						foreach (var tracker in initDataPack.TrackerInstances)
