@@ -74,8 +74,7 @@ namespace Melmedex.Asm.Services.Api.Solver
 			tasks.Add(Task.Run(() => ReadTranscriptAndPublish(outputFile, abortToken, solverDirectory), abortToken));
 			foreach (var initPacket in initialPackets)
 			{
-				var initialDataCopy = initPacket;
-				tasks.Add(Task.Run(() => ReadChartDataAndPublish(initialDataCopy, jobName, abortToken, solverDirectory), abortToken));
+				tasks.Add(Task.Run(() => ReadChartDataAndPublish(initPacket, jobName, abortToken, solverDirectory), abortToken));
 			}
 
 			try
@@ -148,7 +147,7 @@ namespace Melmedex.Asm.Services.Api.Solver
 			var proc = sender as Process;
 			if (proc != null && proc.ExitCode != 0)
 			{
-				SendError(string.Format("Mapdl solving has failed.", ""));
+				SendError("Mapdl solving has failed.");
 			}
 
 			_cancellationTokenSource.Cancel();
@@ -359,8 +358,7 @@ namespace Melmedex.Asm.Services.Api.Solver
 
 		private string GetChartUITag(string tagFromFile)
 		{
-			string chartUITag = BuildUITag(tagFromFile);
-			return chartUITag;
+			return BuildUITag(tagFromFile);
 		}
 
 		private string BuildUITag(string tagFromFile)
