@@ -42,9 +42,9 @@ namespace Melmedex.Asm.Services.Api.Solver
             string strLine = null;
             try
             {
-                StreamReader steamReader = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read));
-                strLine = steamReader.ReadLine();
-                steamReader.Close();
+                StreamReader streamReader = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read));
+                strLine = streamReader.ReadLine();
+                streamReader.Close();
             }
             catch (Exception)
             {
